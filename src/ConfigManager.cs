@@ -7,7 +7,7 @@ namespace DealerGTAV
 {
     public static class ConfigManager
     {
-        public static string FilePath = @"scripts\dealer_config.json";
+        public static string FilePath = Path.Combine("scripts", "dealer_config.json");
         public static ModConfig Config { get; private set; }
 
         /// <summary>

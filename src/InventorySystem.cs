@@ -3,6 +3,18 @@ using System.Collections.Generic;
 
 namespace DealerGTAV
 {
+    /// <summary>
+    /// Saves store the value as an int, so members keep their order.
+    /// </summary>
+    public enum DrugType
+    {
+        Weed,
+        Meth,
+        Cocaine,
+        MDMA,
+        LSD
+    }
+
     public class DrugItem
     {
         public DrugType Type { get; set; }

@@ -5,7 +5,6 @@ using GTA.Native;
 using GTA.UI;
 using LemonUI;
 using LemonUI.Menus;
-using LemonUI.Scaleform;
 
 namespace DealerGTAV
 {

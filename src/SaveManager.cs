@@ -43,7 +43,7 @@ namespace DealerGTAV
     /// </summary>
     public static class SaveManager
     {
-        private static string FilePath = @"scripts\DealerSave.json";
+        private static string FilePath = Path.Combine("scripts", "DealerSave.json");
         private static JavaScriptSerializer serializer = new JavaScriptSerializer();
 
         public static void Save(PlayerInventory inventory, Supplier supplier, bool showNotification = true, List<Client> clients = null)

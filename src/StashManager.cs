@@ -20,7 +20,7 @@ namespace DealerGTAV
         /// so an empty stash is never saved.
         /// </summary>
         private Dictionary<string, Vehicle> spawnedVehicles; // Track spawned vehicles for persistence
-        private string saveFile = @"scripts\DealerStashes.txt";
+        private string saveFile = System.IO.Path.Combine("scripts", "DealerStashes.txt");
 
         public StashManager()
         {
