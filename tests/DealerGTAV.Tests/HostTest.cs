@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using GTA.Math;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -75,6 +77,14 @@ namespace DealerGTAV.Tests
             int start = Host.Output.Length;
             foreach (string command in commands) Host.Execute(command);
             return Host.Output.Substring(start);
+        }
+
+        /// <summary>
+        /// A command that takes a position, such as "goto", for a point east of the given one.
+        /// </summary>
+        protected static string At(string command, Vector3 position, float east = 0f)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", command, position.X + east, position.Y, position.Z);
         }
 
         public void Dispose()
