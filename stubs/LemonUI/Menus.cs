@@ -16,7 +16,11 @@ namespace LemonUI
 
         public ObjectPool()
         {
-            Game.FrameEnded += () => menus.ForEach(m => m.PrintIfChanged());
+            // Menus that closed are reported before those that opened.
+            Game.FrameEnded += () =>
+            {
+                foreach (NativeMenu menu in menus.OrderBy(m => m.Visible)) menu.PrintIfChanged();
+            };
         }
 
         public void Add(NativeMenu menu)
@@ -160,6 +164,9 @@ namespace LemonUI.Menus
             }
         }
 
+        /// <summary>
+        /// Prints the menu if it opened or changed since it last printed, or says it closed.
+        /// </summary>
         internal void PrintIfChanged()
         {
             if (visible && changed)
