@@ -171,8 +171,6 @@ namespace GTA
             return seat >= VehicleSeat.Driver && seat <= VehicleSeat.RightRear && !occupants.ContainsKey(seat);
         }
 
-        internal IEnumerable<Ped> Occupants => occupants.Values;
-
         internal bool Seat(Ped ped, VehicleSeat seat)
         {
             if (!IsSeatFree(seat)) return false;
@@ -354,18 +352,17 @@ namespace GTA
         }
     }
 
+    /// <summary>
+    /// Doors are not modelled: opening or closing one changes nothing here.
+    /// </summary>
     public sealed class VehicleDoor
     {
-        internal bool IsOpen { get; private set; }
-
         public void Open(bool loose, bool instantly)
         {
-            IsOpen = true;
         }
 
         public void Close(bool instantly)
         {
-            IsOpen = false;
         }
     }
 
@@ -374,21 +371,12 @@ namespace GTA
     /// </summary>
     public sealed class VehicleDoorCollection
     {
-        private readonly Dictionary<VehicleDoorIndex, VehicleDoor> doors = new Dictionary<VehicleDoorIndex, VehicleDoor>();
-
         public bool Contains(VehicleDoorIndex index)
         {
             return Enum.IsDefined(typeof(VehicleDoorIndex), index);
         }
 
-        public VehicleDoor this[VehicleDoorIndex index]
-        {
-            get
-            {
-                if (!doors.ContainsKey(index)) doors[index] = new VehicleDoor();
-                return doors[index];
-            }
-        }
+        public VehicleDoor this[VehicleDoorIndex index] => new VehicleDoor();
     }
 
     public sealed class VehicleModCollection

@@ -11,7 +11,6 @@ namespace GTA
 
     public enum BlipColor
     {
-        White = 0,
         Red = 1,
         Green = 2,
         Blue = 3,
@@ -47,7 +46,6 @@ namespace GTA
     [Flags]
     public enum AnimationFlags
     {
-        None = 0,
         Loop = 1,
         UpperBodyOnly = 16,
         AllowRotation = 32
@@ -55,11 +53,6 @@ namespace GTA
 
     public enum VehicleDoorIndex
     {
-        FrontLeftDoor,
-        FrontRightDoor,
-        BackLeftDoor,
-        BackRightDoor,
-        Hood,
         Trunk
     }
 

@@ -112,8 +112,6 @@ namespace GTA
 
         internal static IEnumerable<Blip> Blips => blips;
 
-        internal static IEnumerable<Entity> Entities => entities;
-
         /// <summary>
         /// Empties the world and puts the player back at the start, with the clock at ClockStart.
         /// </summary>
