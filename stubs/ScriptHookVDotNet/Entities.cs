@@ -313,21 +313,19 @@ namespace GTA
         }
     }
 
+    /// <summary>
+    /// The head, the only bone Bone names, 0.65 m above the ped's origin.
+    /// </summary>
     public sealed class PedBone
     {
         private readonly Ped ped;
-        private readonly Bone bone;
 
-        internal PedBone(Ped ped, Bone bone)
+        internal PedBone(Ped ped)
         {
             this.ped = ped;
-            this.bone = bone;
         }
 
-        /// <summary>
-        /// The head is 0.65 m above the ped's origin.
-        /// </summary>
-        public Vector3 Position => ped.Position + new Vector3(0f, 0f, bone == Bone.SkelHead ? 0.65f : 0f);
+        public Vector3 Position => ped.Position + new Vector3(0f, 0f, 0.65f);
     }
 
     public sealed class PedBoneCollection
@@ -339,7 +337,7 @@ namespace GTA
             this.ped = ped;
         }
 
-        public PedBone this[Bone bone] => new PedBone(ped, bone);
+        public PedBone this[Bone bone] => new PedBone(ped);
     }
 
     /// <summary>
