@@ -59,7 +59,7 @@ namespace DealerGTAV
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 string jsonString = serializer.Serialize(Config);
                 // Pretty printing manually
-                jsonString = jsonString.Replace("\",\"", "\",\r\n  ").Replace("{\"", "{\r\n  \"").Replace("}", "\r\n}");
+                jsonString = jsonString.Replace("\",\"", "\",\r\n  \"").Replace("{\"", "{\r\n  \"").Replace("}", "\r\n}");
                 File.WriteAllText(FilePath, jsonString);
             }
             catch { }
