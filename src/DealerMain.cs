@@ -228,7 +228,7 @@ namespace DealerGTAV
 
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.F5)
+            if (e.KeyCode == Keys.F5 && isInitialized)
             {
                 uiMenu.ToggleInventory();
             }

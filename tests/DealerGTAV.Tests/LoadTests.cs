@@ -27,7 +27,7 @@ namespace DealerGTAV.Tests
             try
             {
                 Start();
-                Run("wait 16");
+                Run("key F5", "wait 16");
             }
             finally
             {
