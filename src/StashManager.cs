@@ -21,6 +21,7 @@ namespace DealerGTAV
         /// </summary>
         private Dictionary<string, Vehicle> spawnedVehicles; // Track spawned vehicles for persistence
         private string saveFile = System.IO.Path.Combine("scripts", "DealerStashes.txt");
+        private List<string> unloadedLines = new List<string>(); // Saved stashes whose vehicle could not be spawned
 
         public StashManager()
         {
@@ -133,7 +134,7 @@ namespace DealerGTAV
         {
             try
             {
-                List<string> lines = new List<string>();
+                List<string> lines = new List<string>(unloadedLines);
                 foreach (var kvp in vehicleStashes)
                 {
                     string plate = kvp.Key;
@@ -179,7 +180,8 @@ namespace DealerGTAV
                     }
                 }
                 // Overwrites the whole file each time, so stashes not tracked in spawnedVehicles
-                // at save time are dropped from it.
+                // at save time are dropped from it; lines whose vehicle could not be spawned on
+                // load are written back unchanged.
                 System.IO.File.WriteAllLines(saveFile, lines);
             }
             catch (Exception ex)
@@ -296,6 +298,10 @@ namespace DealerGTAV
 
                             // Restore State (Blip & Persistence)
                             UpdateVehicleState(veh);
+                        }
+                        else
+                        {
+                            unloadedLines.Add(line);
                         }
                     }
                     catch 

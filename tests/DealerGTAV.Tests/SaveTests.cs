@@ -52,6 +52,15 @@ namespace DealerGTAV.Tests
         }
 
         [Fact]
+        public void StashWhoseVehicleCannotSpawnIsKeptInTheSave()
+        {
+            WriteScriptsFile("DealerStashes.txt", "GONE0001;0;1,2,3;0;4;0:5:80\n");
+            Start();
+            Host.Quit();
+            Assert.Equal("GONE0001;0;1,2,3;0;4;0:5:80", File.ReadAllText(ScriptsFile("DealerStashes.txt")).Trim());
+        }
+
+        [Fact]
         public void QuitSavesAndRemovesWhatTheModPlaced()
         {
             WriteSave("0:20:100", lab: true, clients: "Mike:0:1");
