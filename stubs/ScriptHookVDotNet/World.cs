@@ -38,12 +38,13 @@ namespace GTA
         public static DateTime CurrentDate => clock;
 
         /// <summary>
-        /// Setting a time of 24 h or more rolls the clock into the following day.
+        /// Sets the hours, minutes and seconds only: whole days in the value are dropped and the
+        /// date stays.
         /// </summary>
         public static TimeSpan CurrentTimeOfDay
         {
             get => clock.TimeOfDay;
-            set => clock = clock.Date + value;
+            set => clock = clock.Date + new TimeSpan(value.Hours, value.Minutes, value.Seconds);
         }
 
         public static Vector3 WaypointPosition => Waypoint ?? Vector3.Zero;
