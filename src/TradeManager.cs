@@ -138,7 +138,11 @@ namespace DealerGTAV
             if (inv.Count == 0)
             {
                 NativeItem empty = new NativeItem("I have nothing to sell...", "You need drugs in your inventory.");
-                empty.Activated += (sender, e) => CloseTradeMenuAndFlee("Stop wasting my time!", false);
+                empty.Activated += (sender, e) =>
+                {
+                    isTradeActive = false;
+                    CloseTradeMenuAndFlee("Stop wasting my time!", false);
+                };
                 tradeMenu.Add(empty);
             }
             else
@@ -200,7 +204,7 @@ namespace DealerGTAV
                 if (!inventory.RemoveDrug(typeOffered, 1))
                 {
                     Notification.Show("~r~You no longer have enough product.");
-                    tradeMenu.Visible = false;
+                    CloseTradeMenuAndFlee(null, true);
                     return;
                 }
 
