@@ -32,7 +32,8 @@ namespace DealerGTAV
         public int Tip { get; set; }
         public Vector3 Location { get; set; }
         /// <summary>
-        /// Raised by 45 000 each time the client starts boarding.
+        /// Raised by 45 000 each time the client starts boarding, and lowered again when the
+        /// client misses the car.
         /// </summary>
         public int TimeLimit { get; set; } // ms
         /// <summary>

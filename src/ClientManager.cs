@@ -747,6 +747,9 @@ namespace DealerGTAV
                         Screen.ShowSubtitle("~r~Client missed the car!", 2500);
                         ActiveOrder.ClientPed.Task.StandStill(100000);
                         ActiveOrder.DeliveryState = 0;
+                        // The boarding time is taken back, so only a boarding that is under way
+                        // extends the limit.
+                        ActiveOrder.TimeLimit -= 45000;
                         return;
                     }
 
@@ -796,7 +799,7 @@ namespace DealerGTAV
             // Tip bonus if delivered with plenty of time left
             string tipMessage = "";
             // The tip is paid when more than half the current limit remains. That limit includes
-            // any 45 s boarding bonuses, e.g. 90 s left of 180 s earns it.
+            // the 45 s boarding bonus, e.g. 90 s left of 180 s earns it.
             if (remainingSeconds > (ActiveOrder.TimeLimit / 1000 / 2))
             {
                 earnings += ActiveOrder.Tip;
