@@ -47,7 +47,7 @@ namespace DealerGTAV
                 {
                     // The clock is advanced while the screen is black: 1 hour for a ruined batch,
                     // 2 for a success.
-                    World.CurrentTimeOfDay = World.CurrentTimeOfDay.Add(TimeSpan.FromHours(cookTimeToAdd));
+                    World.CurrentDate = World.CurrentDate.AddHours(cookTimeToAdd);
                     GTA.UI.Screen.FadeIn(500);
                     GTA.UI.Notification.Show(lastCookMsg);
                     fadePhase = 2;

@@ -35,7 +35,11 @@ namespace GTA
         internal static Vector3? Waypoint;
         internal static Random Random = new Random();
 
-        public static DateTime CurrentDate => clock;
+        public static DateTime CurrentDate
+        {
+            get => clock;
+            set => clock = value;
+        }
 
         /// <summary>
         /// Sets the hours, minutes and seconds only: whole days in the value are dropped and the
