@@ -392,7 +392,7 @@ namespace DealerGTAV
 
             // The trunk prompt is suppressed while any of these menus is open so one key press
             // cannot open two menus.
-            if (!dealerMenu.Visible && !trunkMenu.Visible && !tradeManager.IsMenuVisible && !supplierManager.IsMenuVisible)
+            if (!dealerMenu.Visible && !trunkMenu.Visible && !darknetMenu.Visible && !tradeManager.IsMenuVisible && !supplierManager.IsMenuVisible)
             {
                 Ped p = Game.Player.Character;
                 if (!p.IsInVehicle() && !p.IsDead)
