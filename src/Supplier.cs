@@ -121,11 +121,12 @@ namespace DealerGTAV
                 Restock();
             }
 
-            // A missing or dead supplier is respawned; the old blip is removed first so blips do
-            // not pile up.
+            // A missing or dead supplier is respawned; the old blip is removed and the dead ped
+            // released first so neither piles up.
             if (supplierPed == null || !supplierPed.Exists() || supplierPed.IsDead)
             {
                 if (supplierBlip != null && supplierBlip.Exists()) supplierBlip.Delete();
+                if (supplierPed != null && supplierPed.Exists()) supplierPed.MarkAsNoLongerNeeded();
                 SpawnSupplier();
                 return;
             }
