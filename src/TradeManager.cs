@@ -138,11 +138,7 @@ namespace DealerGTAV
             if (inv.Count == 0)
             {
                 NativeItem empty = new NativeItem("I have nothing to sell...", "You need drugs in your inventory.");
-                empty.Activated += (sender, e) =>
-                {
-                    isTradeActive = false;
-                    CloseTradeMenuAndFlee("Stop wasting my time!", false);
-                };
+                empty.Activated += (sender, e) => CloseTradeMenuAndFlee("Stop wasting my time!", false);
                 tradeMenu.Add(empty);
             }
             else
@@ -243,10 +239,12 @@ namespace DealerGTAV
 
         /// <summary>
         /// A null message shows nothing; justWalkAway picks calm leaving over clearing all tasks at
-        /// once and fleeing from the player.
+        /// once and fleeing from the player. The trade is ended first, so the Closed handler leaves
+        /// the buyer to this method.
         /// </summary>
         private void CloseTradeMenuAndFlee(string message, bool justWalkAway = false)
         {
+            isTradeActive = false;
             if (message != null) Notification.Show(message);
             tradeMenu.Visible = false;
 
