@@ -757,11 +757,11 @@ namespace DealerGTAV
                     // count as inside.
                     if (ActiveOrder.ClientPed.IsInVehicle(player.CurrentVehicle))
                     {
-                        // The boolean is the success of the sale, not its speed. On failure the
-                        // client still moves on to state 2 and gets out after 0.5 s.
-                        bool fast = CompleteDelivery(remainingTime);
+                        // On failure the client still moves on to state 2 and gets out after
+                        // 0.5 s.
+                        bool delivered = CompleteDelivery(remainingTime);
                         // Keep the client riding 2.5s after a successful deal, else a short delay
-                        ActiveOrder.StateTimer = Game.GameTime + (fast ? 2500 : 500);
+                        ActiveOrder.StateTimer = Game.GameTime + (delivered ? 2500 : 500);
                         ActiveOrder.DeliveryState = 2;
                     }
                 }
