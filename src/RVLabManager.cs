@@ -83,7 +83,7 @@ namespace DealerGTAV
             if (playerPed.IsInVehicle())
             {
                 Vehicle playerVeh = playerPed.CurrentVehicle;
-                if (playerVeh == currentVan && playerVeh.Model == (Model)(-120287622))
+                if (playerVeh == currentVan && playerVeh.Model == VehicleHash.Journey)
                 {
                     GTA.UI.Screen.ShowHelpTextThisFrame("Press ~INPUT_CONTEXT~ to use the RV Lab.");
                     if (Game.IsControlJustPressed(GTA.Control.Context))
@@ -107,7 +107,7 @@ namespace DealerGTAV
             // Only request the model once when buying
             if (vanModel == (Model)(string)null)
             {
-                vanModel = new Model(unchecked((VehicleHash)(-120287622)));
+                vanModel = new Model(VehicleHash.Journey);
                 vanModel.Request();
             }
 
@@ -121,7 +121,7 @@ namespace DealerGTAV
                     if (vanBlip != null)
                     {
                         vanBlip.Sprite = (GTA.BlipSprite)225;
-                        vanBlip.Color = (GTA.BlipColor)3;
+                        vanBlip.Color = BlipColor.Blue;
                         vanBlip.Name = "My RV Lab";
                         vanBlip.IsShortRange = false;
                     }
