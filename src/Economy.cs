@@ -36,7 +36,7 @@ namespace DealerGTAV
 
             int basePrice = basePrices[type];
             // Quality Multiplier: 100% quality = 1.0 multiplier. 50% quality = 0.5 multiplier.
-            double qMult = (double)quality / 100.0;
+            double qMult = quality / 100.0;
             // Random market factor in [0.9, 1.1), drawn fresh on every call, so two quotes for the
             // same sale differ.
             double marketRandom = (DealerMain.GlobalRandom.NextDouble() * 0.2) + 0.9;

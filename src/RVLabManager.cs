@@ -217,10 +217,9 @@ namespace DealerGTAV
                         // SUCCESS CALCULATION
                         // Base Quality rises by 1% for every 2 skill points above the requirement
                         
-                        int distFromPrereq = inventory.CookingSkill - reqSkill;
                         // Quality range starts at 50 plus half the excess, and always spans 31
                         // values: excess 20 gives 60 to 90 inclusive.
-                        int baseMin = 50 + (distFromPrereq / 2); 
+                        int baseMin = 50 + (skillExcess / 2); 
                         int baseMax = baseMin + 30; // Window of ~30%
                         
                         int actualYieldQual = r.Next(baseMin, baseMax + 1);

@@ -225,7 +225,7 @@ namespace DealerGTAV
                         if (groundZ == 0f) groundZ = 100f;
 
                         // Moves the vehicle when seated so the player is not pulled out of it.
-                        Entity entToTp = Game.Player.Character.IsInVehicle() ? (Entity)Game.Player.Character.CurrentVehicle : (Entity)Game.Player.Character;
+                        Entity entToTp = Game.Player.Character.IsInVehicle() ? (Entity)Game.Player.Character.CurrentVehicle : Game.Player.Character;
                         entToTp.Position = new Vector3(waypointPos.X, waypointPos.Y, groundZ + 2.0f);
 
                         Notification.Show("~g~Teleported to waypoint!");
