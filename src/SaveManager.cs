@@ -91,8 +91,7 @@ namespace DealerGTAV
                                        .Replace(",\"", ",\n  \"")
                                        .Replace("}]", "}\n]")
                                        .Replace("[{", "[\n{")
-                                       .Replace("}", "\n}")
-                                       .Replace("]\n}", "]\n}");
+                                       .Replace("}", "\n}");
 
                 File.WriteAllText(FilePath, jsonString);
                 if (showNotification)
