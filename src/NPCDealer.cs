@@ -71,7 +71,7 @@ namespace DealerGTAV
                 if (ped == playerPed) continue;
                 // The supplier's ped is excluded so pressing the context control near it does not
                 // start a street trade.
-                if (supplier != null && ped == supplier.DealerPed) continue; // Skip the supplier
+                if (supplier != null && ped == supplier.SupplierPed) continue; // Skip the supplier
 
                 if (ped.IsHuman && !ped.IsDead && !ped.IsInVehicle() && !ped.IsFleeing)
                 {

@@ -20,7 +20,7 @@ namespace DealerGTAV
     public class Supplier
     {
         private Ped supplierPed;
-        public Ped DealerPed => supplierPed;
+        public Ped SupplierPed => supplierPed;
         private Blip supplierBlip;
         private UIMenu uiMenu;
 
